@@ -80,7 +80,7 @@ namespace CanLink.Service
         /// 开始读取CAN数据
         /// </summary>
         /// <exception cref="InvalidOperationException"></exception>
-        public async void StartReadCanData()
+        public void StartReadCanData()
         {
             if (!IsCanConnect) { throw new InvalidOperationException("GCan通讯连接未打开"); }
             if (isReading) { throw new InvalidOperationException("CAN数据读取任务已在运行中"); }
@@ -89,6 +89,15 @@ namespace CanLink.Service
             // sees a running loop and throws.
             isReading = true;
             shouldStopReading = false;
+            // The checks above throw to the caller; only the loop below runs as async void.
+            ReadCanDataLoop();
+        }
+
+        /// <summary>
+        /// CAN数据读取循环
+        /// </summary>
+        private async void ReadCanDataLoop()
+        {
             List<CanMessage>? msgListFirst = null;
             List<CanMessage>? msgListSecond = null;
             try

@@ -111,8 +111,6 @@ namespace CanLink.Service
                     DevHandle = devIdx[0];
                     deviceConfig = config;
                     isConnected = true;
-                    // StartReadCanData here runs its loop on this thread, so the open task
-                    // finishes only once reading stops, and the lock is held for the whole time.
                     if (config.IsReadCanData) { StartReadCanData(); }
                 }
             });
@@ -148,6 +146,15 @@ namespace CanLink.Service
             if (isReading) { throw new InvalidOperationException("CAN数据读取任务已在运行中"); }
             isReading = true;
             shouldStopReading = false;
+            // The loop runs on a pool thread, as PCanService's does, so the open returns.
+            Task.Run(ReadCanDataLoop);
+        }
+
+        /// <summary>
+        /// CAN数据读取循环
+        /// </summary>
+        private void ReadCanDataLoop()
+        {
             List<CanMessage> msgList = null;
             try
             {
@@ -241,13 +248,7 @@ namespace CanLink.Service
             await Task.Run(() =>
             {
                 if (!IsCanConnect) { throw new InvalidOperationException("CAN通信驱动未打开"); }
-                TCanMsg tCanMsg = new()
-                {
-                    ID = msg.ID,
-                    Data = msg.Data,
-                    DataLen = msg.DataLen,
-                    ExternFlag = msg.IsExtended ? (byte)0x80 : (byte)0,
-                };
+                TCanMsg tCanMsg = TCanMsg.Create(msg.ID, msg.Data, msg.DataLen, msg.IsExtended);
                 TCanMsg[] can_msg = new TCanMsg[1] { tCanMsg };
                 // The call must report exactly one frame sent; any other count throws.
                 if (TCanDevice.CAN_SendMsg(DevHandle, canIndex, can_msg, 1) != 1) { throw new Exception("Can消息发送异常"); }
