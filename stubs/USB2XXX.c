@@ -1,6 +1,8 @@
 /* Stand-in for the TCAN driver library USB2XXX and its USB-CAN adapter (no vendor code): one
- * adapter with CAN channels 0 and 1 in loopback, so a frame sent on a channel of the opened
- * adapter is read back on that same channel. CAN calls answer 0 or a frame count, -1 on error. */
+ * adapter with CAN channels 0 and 1 in loopback, so a frame sent on an initialised channel of the
+ * opened adapter is read back on that same channel. ExternFlag 1 sends an extended frame; any other
+ * value sends a standard frame, which carries the low 11 bits of the ID. CAN calls answer 0 or a
+ * frame count, -1 on error. */
 #include <stdint.h>
 #include <stdlib.h>
 #include "loopback.h"
@@ -22,6 +24,7 @@ typedef struct
 
 static int opened;
 static CAN_INIT_CONFIG configs[2];
+static int inited[2];
 static ring_t rings[2];
 
 static int channel_ok(int devHandle, uint8_t canIndex)
@@ -51,6 +54,7 @@ int USB_CloseDevice(int devHandle)
     if (opened && devHandle == DEVICE_HANDLE)
     {
         opened = 0;
+        memset(inited, 0, sizeof inited);
         memset(rings, 0, sizeof rings);
         result = 1;
     }
@@ -85,6 +89,7 @@ int CAN_Init(int devHandle, uint8_t canIndex, const CAN_INIT_CONFIG *config)
     if (channel_ok(devHandle, canIndex))
     {
         configs[canIndex] = *config;
+        inited[canIndex] = 1;
         result = 0;
     }
     pthread_mutex_unlock(&loopback_lock);
@@ -95,10 +100,15 @@ int CAN_SendMsg(int devHandle, uint8_t canIndex, const CAN_MSG *sendMsg, uint32_
 {
     int count = -1;
     pthread_mutex_lock(&loopback_lock);
-    if (channel_ok(devHandle, canIndex))
+    if (channel_ok(devHandle, canIndex) && inited[canIndex])
     {
-        count = 0;
-        while ((uint32_t)count < sendMsgNum && ring_put(&rings[canIndex], &sendMsg[count], sizeof(CAN_MSG))) count++;
+        for (count = 0; (uint32_t)count < sendMsgNum; count++)
+        {
+            CAN_MSG frame = sendMsg[count];
+            frame.ExternFlag = frame.ExternFlag == 1;
+            if (!frame.ExternFlag) frame.ID &= 0x7FF;
+            if (!ring_put(&rings[canIndex], &frame, sizeof frame)) break;
+        }
     }
     pthread_mutex_unlock(&loopback_lock);
     return count;

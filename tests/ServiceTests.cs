@@ -40,6 +40,7 @@ namespace CanLink.Tests
             await service.SendCanMsgFirstAsync(CanMessage.Create(0x7FF, new byte[] { 0x01, 0x02 }, 2));
             await service.SendCanMsgFirstAsync(CanMessage.Create(0x18FF50E5, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 8, true));
             await WaitUntil(() => { lock (received) { return received.Count >= 2; } });
+            await service.SendCanMsgSecondAsync(CanMessage.Create(0x100, new byte[0], 0));
             await service.CloseConnectAsync();
 
             Assert.Equal(2, sent.Count);
@@ -61,6 +62,78 @@ namespace CanLink.Tests
             await service.CloseConnectAsync();
 
             Assert.Equal("AA", received[0].DataMessage);
+        }
+
+        [Fact]
+        public async Task GCanHandlerExceptionDoesNotCrashTheProcess()
+        {
+            var service = new GCanService();
+            var calls = 0;
+            service.ReadCanDataFirstEvent = list => { Interlocked.Increment(ref calls); throw new InvalidOperationException(); };
+
+            await service.OpenConnectAsync(new CanUniversalConfig());
+            await service.SendCanMsgFirstAsync(CanMessage.Create(0x100, new byte[0], 0));
+            await WaitUntil(() => calls == 1);
+            await service.CloseConnectAsync();
+        }
+
+        [Theory]
+        [InlineData("gcan")]
+        [InlineData("tcan")]
+        public async Task ReopenRightAfterCloseKeepsOneReadLoop(string adapter)
+        {
+            var service = CreateService(adapter);
+            int inHandler = 0, received = 0;
+            var overlapped = false;
+            using var release = new ManualResetEventSlim();
+            service.ReadCanDataFirstEvent = list =>
+            {
+                overlapped |= Interlocked.Increment(ref inHandler) > 1;
+                release.Wait(5000);
+                Interlocked.Add(ref received, list.Count);
+                Interlocked.Decrement(ref inHandler);
+            };
+
+            await service.OpenConnectAsync(new CanUniversalConfig());
+            await service.CloseConnectAsync();
+            await service.OpenConnectAsync(new CanUniversalConfig());
+            await service.SendCanMsgFirstAsync(CanMessage.Create(0x100, new byte[0], 0));
+            await WaitUntil(() => inHandler == 1);
+            // A second loop would take this frame while the first one is still in the handler.
+            await service.SendCanMsgFirstAsync(CanMessage.Create(0x101, new byte[0], 0));
+            await Task.Delay(500);
+            release.Set();
+            await WaitUntil(() => received == 2);
+            await service.CloseConnectAsync();
+
+            Assert.False(overlapped);
+        }
+
+        /// <summary>
+        /// A busy UI thread: work posted back to it never runs while it waits.
+        /// </summary>
+        private sealed class BusyUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object? state) { }
+        }
+
+        [Theory]
+        [InlineData("gcan")]
+        [InlineData("pcan")]
+        [InlineData("tcan")]
+        public async Task DisposeOnUiThreadCloses(string adapter)
+        {
+            var service = CreateService(adapter);
+            await service.OpenConnectAsync(new CanUniversalConfig());
+            var ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BusyUiContext());
+                ((IDisposable)service).Dispose();
+            }) { IsBackground = true };
+            ui.Start();
+
+            Assert.True(ui.Join(TimeSpan.FromSeconds(5)));
+            Assert.False(service.IsCanConnect);
         }
 
         [Theory]

@@ -21,6 +21,7 @@ namespace CanLink.Service
         private bool isDisposed = false;
         private bool isReading = false;
         private bool shouldStopReading = false;
+        private int readLoopId = 0;
         private CanUniversalConfig deviceConfig;
         public bool IsCanConnect => isConnected;
         private readonly GCanBaudrateApi baudrateApi = new();
@@ -89,28 +90,29 @@ namespace CanLink.Service
             // sees a running loop and throws.
             isReading = true;
             shouldStopReading = false;
-            // The checks above throw to the caller; only the loop below runs as async void.
-            ReadCanDataLoop();
+            // The checks above throw to the caller; an exception in the loop ends it and stays in
+            // its task. A loop left from before a close ends once a newer loop has started.
+            _ = ReadCanDataLoop(++readLoopId);
         }
 
         /// <summary>
         /// CAN数据读取循环
         /// </summary>
-        private async void ReadCanDataLoop()
+        private async Task ReadCanDataLoop(int loopId)
         {
             List<CanMessage>? msgListFirst = null;
             List<CanMessage>? msgListSecond = null;
             try
             {
-                while (isConnected && !shouldStopReading)
+                while (isConnected && !shouldStopReading && loopId == readLoopId)
                 {
                     //CAN1数据读取
                     if (deviceConfig.IsReadCanDataFirst)
                     {
                         msgListFirst = await ReadChannelDataAsync(0);
-                        // Handlers get the list object itself; it is never cleared here, so a
-                        // handler can keep it, but only the last list of each channel goes back to
-                        // the pool when the loop ends.
+                        // Handlers get the list object itself; it is never cleared here or put back
+                        // in the pool, so a handler can keep it. Only an empty last list of each
+                        // channel goes back to the pool when the loop ends.
                         if (msgListFirst?.Count > 0) { ReadCanDataFirstEvent?.Invoke(msgListFirst); }
                     }
                     //CAN2数据读取
@@ -126,9 +128,9 @@ namespace CanLink.Service
             }
             finally
             {
-                isReading = false;
-                if (msgListFirst != null) { ReturnMessageList(msgListFirst); }
-                if (msgListSecond != null) { ReturnMessageList(msgListSecond); }
+                if (loopId == readLoopId) { isReading = false; }
+                if (msgListFirst?.Count == 0) { ReturnMessageList(msgListFirst); }
+                if (msgListSecond?.Count == 0) { ReturnMessageList(msgListSecond); }
             }
         }
         /// <summary>
@@ -204,7 +206,7 @@ namespace CanLink.Service
                 {
                     if (isConnected) { return; }
                     // The device is opened before any channel; a failure in a later channel init
-                    // throws after the open, and isConnected stays false.
+                    // closes it again before it throws, and isConnected stays false.
                     if (GCanConnectApi.OpenDevice(1, 0, 0) != GCanConnectStatus.STATUS_OK) { throw new Exception("GCAN通讯设备打开连接异常"); }
                     if (config.IsOpenCanFirst)
                     {
@@ -247,10 +249,10 @@ namespace CanLink.Service
                 Timing1 = baudrateParam.Timing1,
                 Mode = 0
             };
-            if (GCanConnectApi.InitCAN(1, 0, canIndex, ref initConfig) != GCanConnectStatus.STATUS_OK) { throw new Exception($"GCAN通讯设备通道{canIndex}初始化异常"); }
+            if (GCanConnectApi.InitCAN(1, 0, canIndex, ref initConfig) != GCanConnectStatus.STATUS_OK) { GCanConnectApi.CloseDevice(1, 0); throw new Exception($"GCAN通讯设备通道{canIndex}初始化异常"); }
             // A channel must be initialised before it is started; a failure at either step throws
             // with the channel index.
-            if (GCanConnectApi.StartCAN(1, 0, canIndex) != GCanConnectStatus.STATUS_OK) { throw new Exception($"GCAN通讯设备通道{canIndex}开始缓存异常"); }
+            if (GCanConnectApi.StartCAN(1, 0, canIndex) != GCanConnectStatus.STATUS_OK) { GCanConnectApi.CloseDevice(1, 0); throw new Exception($"GCAN通讯设备通道{canIndex}开始缓存异常"); }
         }
         /// <summary>
         /// 关闭CAN连接
@@ -272,7 +274,7 @@ namespace CanLink.Service
                     // the service marked as disconnected.
                     if (GCanConnectApi.CloseDevice(1, 0) != GCanConnectStatus.STATUS_OK) { throw new Exception("GCAN通讯设备关闭异常"); }
                 }
-            });
+            }).ConfigureAwait(false);
         }
         /// <summary>
         /// 异步发送CAN报文到第一通道
@@ -326,8 +328,8 @@ namespace CanLink.Service
         {
             if (!isDisposed)
             {
-                // Blocks until the close finishes; calling this on a thread with a synchronization
-                // context that the close needs can deadlock.
+                // Blocks until the close finishes; the close does not resume on the calling
+                // thread's synchronization context, so a UI thread can call this.
                 if (isConnected) { CloseConnectAsync().Wait(); }
                 isDisposed = true;
             }

@@ -27,6 +27,7 @@ namespace CanLink.Service
         private bool isDisposed = false;
         private bool isReading = false;
         private bool shouldStopReading = false;
+        private int readLoopId = 0;
         private CanUniversalConfig deviceConfig;
         private readonly PCanBaudrateApi baudrateApi = new();
         private readonly List<string> m_ChannelList = new List<string>();
@@ -187,8 +188,9 @@ namespace CanLink.Service
                     // handle after Uninitialize.
                     PCANBasic.Uninitialize(m_PcanHandle);
                     isConnected = false;
+                    isReading = false;
                 }
-            });
+            }).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -201,13 +203,15 @@ namespace CanLink.Service
             isReading = true;
             shouldStopReading = false;
             // Unlike the other drivers, the loop runs on a pool thread with no delay, so it polls
-            // continuously, and exceptions end up in the task that nobody observes.
+            // continuously, and exceptions end up in the task that nobody observes. A loop left
+            // from before a close ends once a newer loop has started.
+            var loopId = ++readLoopId;
             Task.Run(() =>
             {
                 List<CanMessage>? msgList = null;
                 try
                 {
-                    while (IsCanConnect && !shouldStopReading)
+                    while (IsCanConnect && !shouldStopReading && loopId == readLoopId)
                     {
                         msgList = GetMessageList();
                         if (PCANBasic.Read(m_PcanHandle, out var msg) == TPCANStatus.PCAN_ERROR_OK)
@@ -224,7 +228,7 @@ namespace CanLink.Service
                 }
                 finally
                 {
-                    isReading = false;
+                    if (loopId == readLoopId) { isReading = false; }
                     if (msgList != null) { ReturnMessageList(msgList); }
                 }
             });

@@ -6,7 +6,7 @@ namespace CanLink.Service
 {
     /// <summary>
     /// Driver for Teltato USB2XXX adapters. It opens only the first device found and initialises
-    /// only CAN channel 0.
+    /// CAN channel 0, and channel 1 when the config opens it; only channel 0 is read.
     /// </summary>
     public class TCanService : CanConnectInterface, IDisposable
     {
@@ -33,6 +33,7 @@ namespace CanLink.Service
         private bool isDisposed = false;
         private bool isReading = false;
         private bool shouldStopReading = false;
+        private int readLoopId = 0;
         private CanUniversalConfig deviceConfig;
 
         //缓存池管理
@@ -92,21 +93,28 @@ namespace CanLink.Service
                 {
                     if (isConnected) { return; }
                     var devIdx = ScanTCanDevice();
-                    // The scan array has a fixed size and is never null or empty, so this check
-                    // cannot catch an absent device. The scan result is not checked here.
+                    // The scan gives an empty array when it finds no device.
                     if (devIdx == null || devIdx.Length == 0) { throw new Exception("未找到TCAN设备"); }
                     if (!TCanUsbDevice.USB_OpenDevice(devIdx[0])) { throw new Exception("设备打开失败"); }
                     TCanInitInfo init = new();
-                    if (TCanDevice.CAN_GetCANSpeedArg(devIdx[0], ref init, baudrateApi.GetBaudrateParamByInt(config.CanFirstBaudrate)) != 0)
+                    // Channel 0 runs at the first rate, and channel 1, when it is opened, at the
+                    // second. A failure closes the device again before it throws.
+                    for (byte canIndex = 0; canIndex < (config.IsOpenCanSecond ? 2 : 1); canIndex++)
                     {
-                        throw new Exception("Can通讯波特率获取异常");
-                    }
-                    // This mode byte is set after the speed arguments have been filled in, so it
-                    // is not overwritten by that call.
-                    init.CAN_Mode = 0x80;
-                    if (TCanDevice.CAN_Init(devIdx[0], 0, ref init) != 0)
-                    {
-                        throw new Exception("Can配置初始化异常");
+                        var baudrate = canIndex == 0 ? config.CanFirstBaudrate : config.CanSecondBaudrate;
+                        if (TCanDevice.CAN_GetCANSpeedArg(devIdx[0], ref init, baudrateApi.GetBaudrateParamByInt(baudrate)) != 0)
+                        {
+                            TCanUsbDevice.USB_CloseDevice(devIdx[0]);
+                            throw new Exception("Can通讯波特率获取异常");
+                        }
+                        // This mode byte is set after the speed arguments have been filled in, so
+                        // it is not overwritten by that call.
+                        init.CAN_Mode = 0x80;
+                        if (TCanDevice.CAN_Init(devIdx[0], canIndex, ref init) != 0)
+                        {
+                            TCanUsbDevice.USB_CloseDevice(devIdx[0]);
+                            throw new Exception("Can配置初始化异常");
+                        }
                     }
                     DevHandle = devIdx[0];
                     deviceConfig = config;
@@ -132,7 +140,7 @@ namespace CanLink.Service
                     TCanUsbDevice.USB_CloseDevice(DevHandle);
                     DevHandle = 0;
                 }
-            });
+            }).ConfigureAwait(false);
         }
         #endregion
 
@@ -146,19 +154,21 @@ namespace CanLink.Service
             if (isReading) { throw new InvalidOperationException("CAN数据读取任务已在运行中"); }
             isReading = true;
             shouldStopReading = false;
-            // The loop runs on a pool thread, as PCanService's does, so the open returns.
-            Task.Run(ReadCanDataLoop);
+            // The loop runs on a pool thread, as PCanService's does, so the open returns. A loop
+            // left from before a close ends once a newer loop has started.
+            var loopId = ++readLoopId;
+            Task.Run(() => ReadCanDataLoop(loopId));
         }
 
         /// <summary>
         /// CAN数据读取循环
         /// </summary>
-        private void ReadCanDataLoop()
+        private void ReadCanDataLoop(int loopId)
         {
             List<CanMessage> msgList = null;
             try
             {
-                while (IsCanConnect && !shouldStopReading)
+                while (IsCanConnect && !shouldStopReading && loopId == readLoopId)
                 {
                     msgList = GetMessageList();
                     TCanMsg[] can_msg = new TCanMsg[1024];
@@ -178,10 +188,11 @@ namespace CanLink.Service
                                 msgList.Add(CanMessage.Create(can_msg[i].ID,
                                     can_msg[i].Data,
                                     can_msg[i].DataLen,
-                                    (can_msg[i].ExternFlag & 0x80) != 0));
+                                    can_msg[i].ExternFlag == 1));
                             }
-                            // The list is not returned to the pool between passes; only the last
-                            // list goes back when the loop ends.
+                            // A list handed to the handler never goes back to the pool, so the
+                            // handler can keep it; only an empty last list goes back when the loop
+                            // ends.
                             ReadCanDataFirstEvent?.Invoke(msgList);
                         }
                     }
@@ -196,8 +207,8 @@ namespace CanLink.Service
             }
             finally
             {
-                isReading = false;
-                if (msgList != null)
+                if (loopId == readLoopId) { isReading = false; }
+                if (msgList?.Count == 0)
                 {
                     ReturnMessageList(msgList);
                 }
@@ -277,7 +288,7 @@ namespace CanLink.Service
             var devApi = new TCanDevice();
             // Room for up to 20 device handles.
             int[] deviceArray = new int[20];
-            TCanUsbDevice.USB_ScanDevice(deviceArray);
+            if (TCanUsbDevice.USB_ScanDevice(deviceArray) <= 0) { return Array.Empty<int>(); }
             return deviceArray;
         }
         #endregion

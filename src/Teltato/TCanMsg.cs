@@ -69,9 +69,9 @@ namespace CanLink.Teltato
             // A dataLen above 8, or beyond the length of data, makes Array.Copy throw.
             Array.Copy(data, message.Data, dataLen);
             message.DataLen = dataLen;
-            // Extended writes 128 and standard writes 0. This factory defaults to extended, while
+            // Extended writes 1 and standard writes 0. This factory defaults to extended, while
             // CanMessage.Create defaults to standard. RemoteFlag and TimeStamp stay 0.
-            message.ExternFlag = isExternFlag ? (byte)128 : (byte)0;
+            message.ExternFlag = isExternFlag ? (byte)1 : (byte)0;
 
             return message;
         }
