@@ -285,7 +285,6 @@ namespace CanLink.Service
         #region【基础私有功能函数】
         private int[] ScanTCanDevice()
         {
-            var devApi = new TCanDevice();
             // Room for up to 20 device handles.
             int[] deviceArray = new int[20];
             if (TCanUsbDevice.USB_ScanDevice(deviceArray) <= 0) { return Array.Empty<int>(); }
