@@ -160,15 +160,12 @@ namespace CanLink.Service
                     // rest stay in the driver buffer for the next pass.
                     for (int i = 0; i < 200; i++)
                     {
-                        var msg = new GCanMsg();
-                        uint recv = 1;
                         // 带超时的接收操作
-                        if (GCanConnectApi.Receive(1, 0, channelIndex, out msg, recv, 1) != GCanConnectStatus.STATUS_OK ||
-                            recv == 0 ||
+                        if (GCanConnectApi.Receive(1, 0, channelIndex, out var msg, 1, 1) != GCanConnectStatus.STATUS_OK ||
                             !isConnected)
                         {
-                            // Reading stops at the first failed status, at an empty result, or
-                            // when the connection has been closed meanwhile.
+                            // Reading stops at the first failed status, which an empty result
+                            // also gives, or when the connection has been closed meanwhile.
                             break;
                         }
                         msgList.Add(CanMessage.Create(
